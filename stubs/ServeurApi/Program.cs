@@ -8,7 +8,6 @@ app.MapPost("/politique", (HttpRequest requete, HttpResponse reponse) =>
     // ClientApi reads the contract on every answer but a ban, so every answer carries it.
     reponse.Headers["X-Contrat"] = reglages["Contrat"];
     var version = requete.Headers["X-Version"].ToString();
-    var bannies = reglages.GetSection("VersionsBannies").GetChildren().Select(bannie => bannie.Value);
 
     if (requete.Headers["X-API-Key"] != reglages["Cle"])
     {
@@ -16,7 +15,7 @@ app.MapPost("/politique", (HttpRequest requete, HttpResponse reponse) =>
             new { erreur = "cle_invalide", motif = "clé d'API inconnue" }, statusCode: StatusCodes.Status401Unauthorized);
     }
 
-    if (bannies.Contains(version))
+    if (reglages.GetSection("VersionsBannies").GetChildren().Any(bannie => bannie.Value == version))
     {
         return Results.Json(
             new { erreur = "version_bannie", motif = $"la version {version} est bannie" },
