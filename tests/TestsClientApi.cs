@@ -73,13 +73,14 @@ public sealed class TestsClientApi
     }
 
     [Theory]
-    [InlineData("""{"motif":"m","detail":"d"}""", "m")]
-    [InlineData("""{"detail":"d"}""", "d")]
-    [InlineData("", "HTTP 503")]
-    public async Task UnAutreStatutRefuseSansToucherALEtat(string corps, string attendu)
+    [InlineData("7.1", """{"motif":"m","detail":"d"}""", "m")]
+    [InlineData("7.1", """{"detail":"d"}""", "d")]
+    [InlineData("7.1", "", "HTTP 503")]
+    [InlineData(null, "", "HTTP 503")]
+    public async Task UnAutreStatutRefuseSansToucherALEtat(string? contrat, string corps, string attendu)
     {
         var etat = new EtatDuService();
-        var examen = await Examiner(etat, Reponse(HttpStatusCode.ServiceUnavailable, "7.1", corps));
+        var examen = await Examiner(etat, Reponse(HttpStatusCode.ServiceUnavailable, contrat, corps));
 
         Assert.Equal(new ExamenDuService(NatureDeLExamen.Refuse, attendu), examen);
         Assert.False(etat.EstBloque);

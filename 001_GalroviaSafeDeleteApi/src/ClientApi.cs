@@ -93,8 +93,10 @@ public sealed class ClientApi
 
             // The contract check runs after the ban check and before the other branches, so a ban
             // takes priority. A response that is successful, or a plain 426, is still reported as
-            // update required if it lacks a readable X-Contrat.
-            if (RefusDuContrat(reponse) is { } motifInconnu)
+            // update required if it lacks a readable X-Contrat. Other statuses, such as a transient
+            // 503 from a gateway, skip it and stay a plain refusal.
+            if ((reponse.IsSuccessStatusCode || reponse.StatusCode == HttpStatusCode.UpgradeRequired)
+                && RefusDuContrat(reponse) is { } motifInconnu)
             {
                 etat.NoterLaMiseAJour(motifInconnu);
                 return new ExamenDuService(NatureDeLExamen.MiseAJourRequise, motifInconnu);

@@ -5,7 +5,7 @@ var reglages = app.Configuration;
 
 app.MapPost("/politique", (HttpRequest requete, HttpResponse reponse) =>
 {
-    // ClientApi reads the contract on every answer but a ban, so every answer carries it.
+    // ClientApi reads the contract on a success or a plain 426; every answer carries it all the same.
     reponse.Headers["X-Contrat"] = reglages["Contrat"];
     var version = requete.Headers["X-Version"].ToString();
 
