@@ -73,14 +73,13 @@ public sealed class TestsClientApi
     }
 
     [Theory]
-    [InlineData("7.1", """{"motif":"m","detail":"d"}""", "m")]
-    [InlineData("7.1", """{"detail":"d"}""", "d")]
-    [InlineData("7.1", "", "HTTP 503")]
-    [InlineData(null, "", "HTTP 503")]
-    public async Task UnAutreStatutRefuseSansToucherALEtat(string? contrat, string corps, string attendu)
+    [InlineData("""{"motif":"m","detail":"d"}""", "m")]
+    [InlineData("""{"detail":"d"}""", "d")]
+    [InlineData("", "HTTP 503")]
+    public async Task UnAutreStatutRefuseSansToucherALEtat(string corps, string attendu)
     {
         var etat = new EtatDuService();
-        var examen = await Examiner(etat, Reponse(HttpStatusCode.ServiceUnavailable, contrat, corps));
+        var examen = await Examiner(etat, Reponse(HttpStatusCode.ServiceUnavailable, null, corps));
 
         Assert.Equal(new ExamenDuService(NatureDeLExamen.Refuse, attendu), examen);
         Assert.False(etat.EstBloque);
