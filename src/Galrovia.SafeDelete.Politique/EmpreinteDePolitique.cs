@@ -43,7 +43,7 @@ public static class EmpreintesDePolitique
 
         // Reads through Politique so the fingerprint sees exactly the values the evaluation uses,
         // defaults included.
-        var politique = new Galrovia.SafeDelete.Politique.Politique(doc);
+        var politique = new Politique(doc);
         if (politique.SourcesDeclarees is not { } sources)
         {
             return "";
@@ -60,11 +60,11 @@ public static class EmpreintesDePolitique
 
             // Le type de backend et le type de crawler COMPTENT : deux politiques qui ne diffèrent
             // que par eux n'ont pas la même empreinte.
-            return Champ(Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "crawler"))
-                + Champ(Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "backend"))
-                + Champ(Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "backend_empreinte"))
-                + Champ(Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "backend_type"))
-                + Champ(Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "crawler_type"));
+            return Champ(Politique.ChampDeSource(source, "crawler"))
+                + Champ(Politique.ChampDeSource(source, "backend"))
+                + Champ(Politique.ChampDeSource(source, "backend_empreinte"))
+                + Champ(Politique.ChampDeSource(source, "backend_type"))
+                + Champ(Politique.ChampDeSource(source, "crawler_type"));
         });
 
         // Each line is length-prefixed a second time after sorting, so line boundaries cannot

@@ -41,21 +41,21 @@ public static class EvaluationDeRedondance
 {
     public static Redondance Calculer(JsonElement document)
     {
-        var politique = new Galrovia.SafeDelete.Politique.Politique(document);
+        var politique = new Politique(document);
         // Only object entries are counted; unreadable ones add no distinct server or type.
         var sources = politique.SourcesLisibles;
 
         // Blank values are ignored and comparison is case-sensitive, so "Foo" and "foo" count as
         // two distinct values.
         int Distincts(string cle)
-            => sources.Select(source => Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, cle))
+            => sources.Select(source => Politique.ChampDeSource(source, cle))
                 .Where(valeur => !string.IsNullOrWhiteSpace(valeur))
                 .Distinct(StringComparer.Ordinal)
                 .Count();
 
         // Deux sources qui désignent la MÊME empreinte de backend scannent deux fois la même chose.
         var doublons = sources
-            .Select(source => Galrovia.SafeDelete.Politique.Politique.ChampDeSource(source, "backend_empreinte"))
+            .Select(source => Politique.ChampDeSource(source, "backend_empreinte"))
             .Where(valeur => !string.IsNullOrWhiteSpace(valeur))
             .GroupBy(valeur => valeur, StringComparer.Ordinal)
             .Where(groupe => groupe.Count() > 1)
